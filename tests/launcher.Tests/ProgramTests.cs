@@ -11,9 +11,9 @@ namespace Fendario.Tests
     {
         public static readonly string Exe = typeof(Extractor).Assembly.Location;
 
-        public static readonly string Raiz = Raiz_();
+        public static readonly string Raiz = BuscarRaiz();
 
-        private static string Raiz_()
+        private static string BuscarRaiz()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent;
