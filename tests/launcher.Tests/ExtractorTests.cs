@@ -76,7 +76,7 @@ namespace Fendario.Tests
                 string archivo = Path.Combine(dir, "sub", "solo-lectura.txt");
                 File.WriteAllText(archivo, "x");
                 File.SetAttributes(archivo, FileAttributes.ReadOnly);
-                if (nombre == "Escaneo-viejo") Ln(fuera, Path.Combine(dir, "enlace"));
+                if (nombre == "Escaneo-viejo") Rutas.Ejecutar("ln", "-s \"" + fuera + "\" \"" + Path.Combine(dir, "enlace") + "\"");
                 // Bajo Mono CreationTime lee la última escritura cuando es anterior.
                 if (nombre.EndsWith("-viejo")) Directory.SetLastWriteTime(dir, DateTime.Now.AddDays(-3));
             }
@@ -86,11 +86,6 @@ namespace Fendario.Tests
             Assert.Equal(new[] { "Escaneo-nuevo", "Otro-viejo" },
                          Directory.GetDirectories(baseDir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
             Assert.True(File.Exists(Path.Combine(fuera, "ajeno.txt")));
-        }
-
-        private static void Ln(string destino, string enlace)
-        {
-            using (var p = System.Diagnostics.Process.Start("ln", "-s \"" + destino + "\" \"" + enlace + "\"")) p.WaitForExit();
         }
     }
 }

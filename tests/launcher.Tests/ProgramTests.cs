@@ -6,7 +6,8 @@ using Xunit;
 
 namespace Fendario.Tests
 {
-    /// Rutas del repositorio y del ejecutable compilado (el que trae el paquete).
+    /// Rutas del repositorio y del ejecutable compilado (el que trae el paquete),
+    /// y cómo correr un comando y esperar su código de salida.
     internal static class Rutas
     {
         public static readonly string Exe = typeof(Extractor).Assembly.Location;
@@ -19,6 +20,11 @@ namespace Fendario.Tests
             while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent;
             return dir.FullName;
         }
+
+        public static int Ejecutar(string archivo, string argumentos)
+        {
+            using (var p = Process.Start(archivo, argumentos)) { p.WaitForExit(); return p.ExitCode; }
+        }
     }
 
     /// Arranca el ejecutable con mono, como lo haría el usuario. Las cajas de mensaje
@@ -29,15 +35,10 @@ namespace Fendario.Tests
 
         public void Dispose() { Directory.Delete(home, true); }
 
-        private static int Ejecutar(string archivo, string argumentos)
-        {
-            using (var p = Process.Start(archivo, argumentos)) { p.WaitForExit(); return p.ExitCode; }
-        }
-
         /// Ejecuta el lanzador desde la carpeta dada; con aviso, espera la caja y la cierra.
         private int Lanzar(string desde, bool comoAdmin, bool conAviso, out string salida)
         {
-            if (!comoAdmin) Ejecutar("chown", "nobody:nogroup \"" + home + "\"");
+            if (!comoAdmin) Rutas.Ejecutar("chown", "nobody:nogroup \"" + home + "\"");
             var si = new ProcessStartInfo(comoAdmin ? "mono" : "setpriv",
                 (comoAdmin ? "" : "--reuid=nobody --regid=nogroup --clear-groups mono ") + "\"" + Rutas.Exe + "\"")
             {
@@ -49,7 +50,7 @@ namespace Fendario.Tests
             using (Process p = Process.Start(si))
             {
                 if (conAviso)
-                    Assert.Equal(0, Ejecutar("timeout", "30 xdotool search --sync --name \"^FENDARIO Escaneo$\" windowfocus --sync key Return"));
+                    Assert.Equal(0, Rutas.Ejecutar("timeout", "30 xdotool search --sync --name \"^FENDARIO Escaneo$\" windowfocus --sync key Return"));
                 salida = p.StandardOutput.ReadToEnd();
                 Assert.True(p.WaitForExit(60000));
                 return p.ExitCode;
@@ -58,8 +59,7 @@ namespace Fendario.Tests
 
         private string[] Extraidas()
         {
-            string baseDir = Path.Combine(home, ".local/share/FENDARIO/2.2.0");
-            return Directory.Exists(baseDir) ? Directory.GetDirectories(baseDir, "Escaneo-*") : new string[0];
+            return Directory.GetDirectories(Path.Combine(home, ".local/share/FENDARIO/2.2.0"), "Escaneo-*");
         }
 
         [Fact]
@@ -83,7 +83,7 @@ namespace Fendario.Tests
         {
             string ps = Path.Combine(Directory.CreateDirectory(Path.Combine(home, "WindowsPowerShell/v1.0")).FullName, "powershell.exe");
             File.WriteAllText(ps, "#!/bin/sh\nexit 7\n");
-            Ejecutar("chmod", "755 \"" + ps + "\"");
+            Rutas.Ejecutar("chmod", "755 \"" + ps + "\"");
             string salida;
             Assert.Equal(3, Lanzar(home, false, true, out salida));
         }
