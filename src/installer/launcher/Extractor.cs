@@ -7,14 +7,14 @@ using System.Security.Cryptography;
 
 namespace Fendario
 {
-    /// 8.0.2-A - Lógica pura de extracción del paquete embebido (sin dependencia de la UI).
+    /// Lógica pura de extracción del paquete embebido (sin dependencia de la UI).
     public static class Extractor
     {
         /// Prefijo de los recursos embebidos: apunta a la carpeta payload/.
         public const string Prefijo = "payload/";
 
         /// Devuelve las rutas relativas del paquete (orden alfabético = reproducible).
-        /// 8.0.2-B7: ordinal explícito, no depende de la cultura del equipo.
+        /// Ordinal explícito, no depende de la cultura del equipo.
         public static SortedDictionary<string, string> ListarContenido(Assembly asm)
         {
             var rutas = new SortedDictionary<string, string>(StringComparer.Ordinal);
@@ -23,7 +23,7 @@ namespace Fendario
                 string n = nombre.Replace('\\', '/');
                 if (!n.StartsWith(Prefijo, StringComparison.Ordinal)) continue;
                 string rel = n.Substring(Prefijo.Length);
-                // 8.0.2-B7: validar que la ruta relativa no escape de la carpeta destino.
+                // Validar que la ruta relativa no escape de la carpeta destino.
                 if (!EsRutaRelativaSegura(rel))
                     throw new InvalidDataException("Ruta no permitida en el paquete: " + nombre);
                 rutas[nombre] = rel;

@@ -21,7 +21,7 @@ namespace Fendario
         // La "V" de las carpetas es la versión de LA HERRAMIENTA, no de la app
         // instalada en cada equipo.
         private const string Version = "2.2.0";
-        /// <summary>A qué edición va este escritorio. La fija cada fuente (8.0.2-B6).</summary>
+        /// <summary>A qué edición va este escritorio. La fija cada fuente.</summary>
         private const string Edicion = "Escaneo";
         private const string Titulo = "FENDARIO " + Edicion;
 
@@ -62,7 +62,7 @@ namespace Fendario
 
                 using (Process p = Process.Start(si))
                 {
-                    // 8.0.2-B8: si la app muere nada más arrancar hay que DECIRLO.
+                    // Si la app muere nada más arrancar hay que DECIRLO.
                     // WaitForExit(5000) no bloquea una apertura normal: la app sigue.
                     if (p.WaitForExit(5000) && p.ExitCode != 0)
                     {
