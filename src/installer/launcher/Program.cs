@@ -51,9 +51,9 @@ namespace Fendario
                 }
 
                 string miRuta = Assembly.GetExecutingAssembly().Location;
-                string args_ = "-NoProfile -ExecutionPolicy Bypass -STA -WindowStyle Hidden -File \"" + Path.Combine(directorio, "FENDARIO-App.ps1") + "\" -RutaExe \"" + miRuta + "\"";
+                string argumentos = "-NoProfile -ExecutionPolicy Bypass -STA -WindowStyle Hidden -File \"" + Path.Combine(directorio, "FENDARIO-App.ps1") + "\" -RutaExe \"" + miRuta + "\"";
 
-                var si = new ProcessStartInfo(rutaPs, args_)
+                var si = new ProcessStartInfo(rutaPs, argumentos)
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,
