@@ -35,12 +35,12 @@ namespace Fendario
                     "FENDARIO", Version);
 
                 // Limpieza de carpetas viejas.
-                Fendario.Extractor.LimpiarViejas(baseDir, TimeSpan.FromDays(2));
+                Extractor.LimpiarViejas(baseDir, TimeSpan.FromDays(2));
 
                 // Si se ejecuta elevado, la carpeta extraída se protege con un ACL
                 // que solo da acceso a administradores y SYSTEM.
                 bool soyAdmin = EsAdministrador();
-                string directorio = Fendario.Extractor.Extraer(
+                string directorio = Extractor.Extraer(
                     Assembly.GetExecutingAssembly(), baseDir, Edicion, soyAdmin ? (Action<string>)ProtegerCarpeta : null);
 
                 string rutaPs = RutaPowerShell();
