@@ -11,8 +11,8 @@ namespace Fendario
     /// <summary>
     /// FENDARIO Escaneo - Empaquetador.
     ///
-    /// Este programa NO env&iacute;a nada a internet: no existe ninguna llamada
-    /// de red. Todo el c&oacute;digo de la aplicaci&oacute;n viaja dentro de este
+    /// Este programa NO envía nada a internet: no existe ninguna llamada
+    /// de red. Todo el código de la aplicación viaja dentro de este
     /// MISMO archivo (recursos embebidos). El programa solo copia esos archivos a
     /// una carpeta local y ejecuta uno de ellos, que ya es parte del paquete.
     /// </summary>
