@@ -49,11 +49,20 @@ namespace Fendario.Tests
             si.EnvironmentVariables["HOME"] = home;
             using (Process p = Process.Start(si))
             {
-                if (conAviso)
-                    Assert.Equal(0, Rutas.Ejecutar("timeout", "30 xdotool search --sync --name \"^FENDARIO Escaneo$\" windowfocus --sync key Return"));
-                salida = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(60000));
-                return p.ExitCode;
+                try
+                {
+                    // Solo ventanas ya visibles: enfocar una que aún no se muestra da BadMatch.
+                    if (conAviso)
+                        Assert.Equal(0, Rutas.Ejecutar("timeout", "30 xdotool search --sync --onlyvisible --name \"^FENDARIO Escaneo$\" windowfocus --sync key Return"));
+                    Assert.True(p.WaitForExit(60000));
+                    salida = p.StandardOutput.ReadToEnd();
+                    return p.ExitCode;
+                }
+                finally
+                {
+                    // Una caja que quedó abierta no debe colgar las pruebas siguientes.
+                    if (!p.HasExited) p.Kill();
+                }
             }
         }
 
